@@ -1,0 +1,21 @@
+using System;
+using System.Linq;
+
+namespace SignalStudio.Hardware.Capture
+{
+    public class VXT2Ranger : Ranger
+    {
+        public VXT2Ranger(VXT2CaptureModel model)
+            : base(model)
+        {
+        }
+
+        public override void Run(Connection connection = null)
+        {
+            connection.SA.ConfigIQWaveform();
+            CaptureModel.UpdateModelToInstrument(connection);
+            var captureLength = (int)Math.Min(CaptureModel.CaptureLength, 200000);
+            connection.SA.AutoRange(CaptureModel.SampleRate, captureLength);
+        }
+    }
+}
