@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Reflection;
-using SignalStudio.Models;
 using SignalStudio.Validators;
 
 namespace SignalStudio

@@ -909,7 +909,7 @@ namespace SignalStudio
          {
             sa.RefPowerSetting.Visible = sa.RefPowerMode == AutoManual.Manual;
             ClipValues(model);
-            sa.TriggerLevelSetting.Visible(true);
+            sa.TriggerLevelSetting.Visible = true;
          }
       }
 

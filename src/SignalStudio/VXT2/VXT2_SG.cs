@@ -8,7 +8,6 @@ using Caliburn.Micro;
 using System.Collections.Generic;
 
 using SignalStudio;
-using SignalStudio.AssetManagement;
 using SignalStudio.Matlab;
 
 namespace SignalStudio {

@@ -12,10 +12,11 @@ namespace SignalStudio.Hardware.Capture
 
         public override void Run(Connection connection = null)
         {
-            connection.SA.ConfigIQWaveform();
+            connection.Get<VXT2>().ConfigIQWaveform();
             CaptureModel.UpdateModelToInstrument(connection);
             var captureLength = (int)Math.Min(CaptureModel.CaptureLength, 200000);
-            connection.SA.AutoRange(CaptureModel.SampleRate, captureLength);
+            connection.Get<VXT2>().WaveformSweepTime = captureLength / CaptureModel.SampleRate;
+            connection.Get<VXT2>().AutoRange(CaptureModel.RefPower, string.Empty);
         }
     }
 }
