@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using SignalStudio;
+using SignalStudio.Hardware.Capture;
+using SignalStudio.Hardware.Playback;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SignalStudio.Tests
+{
+   /// <summary>A simulated VXT2 on a free port and the example's host part set up against it.</summary>
+   public abstract class HostTest : IDisposable
+   {
+      protected HostTest()
+      {
+         this.Simulator = new Vxt2Simulator.Simulator(0);
+         this.Address = "TCPIP0::127.0.0.1::" + this.Simulator.Port + "::SOCKET";
+         this.Host = Vxt2Host.Host.Setup(this.Address, this.Output);
+      }
+
+      protected Vxt2Simulator.Simulator Simulator { get; }
+      protected string Address { get; }
+      protected StringWriter Output { get; } = new StringWriter();
+      protected Vxt2Host.Host Host { get; }
+      protected VXT2CaptureModel Capture => (VXT2CaptureModel)this.Host.Capture;
+      protected VXT2PlaybackModel Playback => (VXT2PlaybackModel)this.Host.Playback;
+      protected VXT2_SAModel Analyzer => this.Capture.SignalAnalyzerModel;
+      protected VXT2_SGModel Generator => this.Playback.VXT2Model;
+      protected VXT2 Driver => VXT2.getInstance();
+
+      public void Dispose()
+      {
+         this.Driver?.Close();
+         this.Simulator.Dispose();
+      }
+   }
+}
