@@ -14,7 +14,7 @@ namespace SignalStudio
 
    public abstract class Instrument : ICloneable, IDisposable
    {
-      private Visa.InstrumentIOSession session;
+      private readonly Visa.InstrumentIOSession session;
 
       protected Instrument(string address)
          : this(new HardwareResource(address))
@@ -24,7 +24,7 @@ namespace SignalStudio
       protected Instrument(HardwareResource resource)
       {
          this.HardwareResource = resource;
-         this.Log = new Log(Console.Out);
+         this.session = new Visa.InstrumentIOSession(resource.Address) { Log = new Log(Console.Out) };
          this.TimeoutInMS = 5000;
       }
 
@@ -34,12 +34,19 @@ namespace SignalStudio
       }
 
       protected Instrument(Visa.InstrumentIOSession session)
-         : this(session.Address)
       {
+         this.HardwareResource = new HardwareResource(session.Address);
          this.session = session;
+         this.session.Log = session.Log ?? new Log(Console.Out);
+         this.TimeoutInMS = 5000;
       }
 
-      public Log Log { get; set; }
+      /// <summary>Where the driver and its I/O session report; the console's until the host hands over its own.</summary>
+      public Log Log
+      {
+         get { return this.session.Log; }
+         set { this.session.Log = value; }
+      }
 
       public int TimeoutInMS { get; set; }
 
@@ -47,11 +54,9 @@ namespace SignalStudio
 
       #region I/O
 
-      /// <summary>The open I/O session; opened on first use and again after Close.</summary>
+      /// <summary>The I/O session; it opens on first use and again after Close.</summary>
       public Visa.InstrumentIOSession CurrentSession()
       {
-         if (this.session == null)
-            this.session = new Visa.InstrumentIOSession(this.HardwareResource.Address);
          this.session.TimeoutInMS = this.TimeoutInMS;
          return this.session;
       }
@@ -99,9 +104,7 @@ namespace SignalStudio
 
       public void Close()
       {
-         if (this.session != null)
-            this.session.Dispose();
-         this.session = null;
+         this.session.Dispose();
       }
 
       public void Dispose()
@@ -127,8 +130,8 @@ namespace SignalStudio
       /// <summary>Takes over a connected resource (its address and identity).</summary>
       public virtual void Connect(HardwareResource resource)
       {
-         if (resource.Address != this.HardwareResource.Address)
-            this.Close();
+         this.Close();
+         this.session.Address = resource.Address;
          this.HardwareResource = resource;
       }
 
@@ -139,9 +142,7 @@ namespace SignalStudio
 
       public virtual object Clone()
       {
-         var clone = (Instrument)this.MemberwiseClone();
-         clone.session = null;
-         return clone;
+         return this.MemberwiseClone();
       }
 
       public virtual void Reset()
@@ -316,32 +317,24 @@ namespace SignalStudio
 
 namespace SignalStudio.Visa
 {
-   /// <summary>SCPI over a TCP socket (TCPIP0::host::port::SOCKET), IEEE 488.2 definite-length blocks.</summary>
+   /// <summary>SCPI over a TCP socket (TCPIP0::host::port::SOCKET), IEEE 488.2 definite-length blocks.
+   /// The socket opens on first use and again after Dispose.</summary>
    public class InstrumentIOSession : IDisposable
    {
-      private readonly TcpClient client;
-      private readonly Stream stream;
+      private TcpClient client;
+      private Stream stream;
 
       public InstrumentIOSession(string address)
       {
          this.Address = address;
-         var parts = address.Split(new[] { "::" }, StringSplitOptions.None);
-         if (parts.Length != 4 || !parts[0].StartsWith("TCPIP", StringComparison.OrdinalIgnoreCase) || !parts[3].Equals("SOCKET", StringComparison.OrdinalIgnoreCase))
-            throw new NotSupportedException("Only TCPIP0::host::port::SOCKET addresses are supported: " + address);
-         this.client = new TcpClient();
-         this.client.Connect(parts[1], int.Parse(parts[2], CultureInfo.InvariantCulture));
-         this.stream = new BufferedStream(this.client.GetStream());
+         this.TimeoutInMS = 5000;
       }
 
-      public string Address { get; private set; }
+      public string Address { get; set; }
 
       public Log Log { get; set; }
 
-      public int TimeoutInMS
-      {
-         get { return this.client.ReceiveTimeout; }
-         set { this.client.ReceiveTimeout = value; }
-      }
+      public int TimeoutInMS { get; set; }
 
       public void Write(string command)
       {
@@ -406,16 +399,36 @@ namespace SignalStudio.Visa
 
       public void Dispose()
       {
-         this.client.Close();
+         if (this.client != null)
+            this.client.Close();
+         this.client = null;
+      }
+
+      private void Open()
+      {
+         if (this.client != null)
+         {
+            this.client.ReceiveTimeout = this.TimeoutInMS;
+            return;
+         }
+         var parts = this.Address.Split(new[] { "::" }, StringSplitOptions.None);
+         if (parts.Length != 4 || !parts[0].StartsWith("TCPIP", StringComparison.OrdinalIgnoreCase) || !parts[3].Equals("SOCKET", StringComparison.OrdinalIgnoreCase))
+            throw new NotSupportedException("Only TCPIP0::host::port::SOCKET addresses are supported: " + this.Address);
+         var tcp = new TcpClient { ReceiveTimeout = this.TimeoutInMS };
+         tcp.Connect(parts[1], int.Parse(parts[2], CultureInfo.InvariantCulture));
+         this.client = tcp;
+         this.stream = new BufferedStream(tcp.GetStream());
       }
 
       private void WriteBytes(byte[] data)
       {
+         this.Open();
          this.stream.Write(data, 0, data.Length);
       }
 
       private int ReadByte()
       {
+         this.Open();
          var b = this.stream.ReadByte();
          if (b < 0)
             throw new IOException("The instrument closed the connection.");
