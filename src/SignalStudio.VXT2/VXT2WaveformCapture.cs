@@ -91,7 +91,7 @@ namespace SignalStudio
             System.Threading.Thread.Sleep(500);
             System.Threading.Thread.Sleep(500);
 
-            var sweepTime = output.Length / SampleRate + 1e-5; // may be the waveform point less then requsted, steal 10us 
+            var sweepTime = output.Length / captureSampleRate + 1e-5; // may be the waveform point less then requsted, steal 10us 
             sa.Send("WAV:SWE:TIME " + sweepTime.ToString());
 
             sa.Send(":INIT:CONT OFF");

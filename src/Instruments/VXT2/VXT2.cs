@@ -1456,12 +1456,12 @@ namespace SignalStudio
       {
          int initialPower = refPower;
          int trial = 0;
-         bool overrangeOccurs = AdjustRange(initialPower, command);
+         bool overrangeOccurs = !AdjustRange(initialPower, command);
          while (overrangeOccurs && trial < 5)
          {
             trial++;
              initialPower += 3;
-            overrangeOccurs = AdjustRange(initialPower, command);
+            overrangeOccurs = !AdjustRange(initialPower, command);
          }
          return overrangeOccurs;
       }

@@ -211,7 +211,7 @@ namespace SignalStudio.Hardware.Capture
 
         public override void UpdateModelToInstrument(Connection connection)
         {
-            connection.SA.UpdateModelToInstrument(SignalAnalyzerModel);
+            connection.Get<VXT2>().UpdateModelToInstrument(SignalAnalyzerModel);
         }
 
         #endregion
@@ -255,6 +255,7 @@ namespace SignalStudio.Hardware.Capture
         protected override void InitializeEngines()
         {
             AddEngine(typeof(Acp), new VXT2Acp(this.Ancestor<ApplicationBase>(), SignalAnalyzerModel));
+            AddEngine(typeof(Ranger), new VXT2Ranger(this));
         }
 
 
