@@ -335,7 +335,7 @@ namespace SignalStudio
 
    public enum Continuous { Free, Triggered, Resetted, Continuous }
 
-   public enum Polarity { POS, NEG, Positive, Negative }
+   public enum Polarity { POS, NEG, Positive = POS, Negative = NEG }
 
    public enum VcoClock { Internal, External }
 

@@ -367,12 +367,9 @@ namespace Vxt2Simulator
          return playMemory.FirstOrDefault(w => string.Equals(w.Name, key, StringComparison.OrdinalIgnoreCase));
       }
 
+      /// <summary>The ARB trigger system waits for a trigger in single, gated and step-advance modes.</summary>
       private bool IsWaitingForTrigger()
       {
-         if (!IsOn("SOUR:RAD:ARB"))
-         {
-            return false;
-         }
          var type = GetText("SOUR:RAD:ARB:TRIG:TYPE");
          return type.StartsWith("SING") || type.StartsWith("GATE") || type.StartsWith("SADV");
       }
