@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using SignalStudio.Engine;
 using SignalStudio;
 using SignalStudio.Hardware.Capture;
 using SignalStudio.Hardware.Playback;
@@ -29,8 +31,17 @@ namespace SignalStudio.Tests
       protected VXT2_SGModel Generator => this.Playback.VXT2Model;
       protected VXT2 Driver => VXT2.getInstance();
 
+      protected string Selected => this.Driver.Query("SOURce:RADio:ARB:WAVeform?");
+
+      /// <summary>A complex tone of constant envelope, one cycle every 50 samples.</summary>
+      protected static Complex[] Tone(int length)
+      {
+         return Enumerable.Range(0, length).Select(k => new Complex(0.5 * Math.Cos(2 * Math.PI * k / 50), 0.5 * Math.Sin(2 * Math.PI * k / 50))).ToArray();
+      }
+
       public void Dispose()
       {
+         Controls.Loader.Responder = null;
          this.Driver?.Close();
          this.Simulator.Dispose();
       }

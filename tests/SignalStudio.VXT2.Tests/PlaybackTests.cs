@@ -13,14 +13,6 @@ namespace SignalStudio.Tests
          this.Playback.Connect();
       }
 
-      /// <summary>A complex tone of constant envelope, one cycle every 50 samples.</summary>
-      private static Complex[] Tone(int length)
-      {
-         return Enumerable.Range(0, length).Select(k => new Complex(0.5 * Math.Cos(2 * Math.PI * k / 50), 0.5 * Math.Sin(2 * Math.PI * k / 50))).ToArray();
-      }
-
-      private string Selected => this.Driver.Query("SOURce:RADio:ARB:WAVeform?");
-
       private long UsedArbMemory => long.Parse(this.Driver.Query(":SOUR:RAD:ARB:CAT?").Split(',')[0]);
 
       [Fact]

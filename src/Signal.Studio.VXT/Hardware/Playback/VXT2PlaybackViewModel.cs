@@ -206,6 +206,19 @@ namespace SignalStudio.Hardware.Playback
             }
         }
 
+        public void DownloadMatlabWaveform()
+        {
+            if (!CheckConnection()) return;
+            var matlabModel = Model.Get<MatlabModel>();
+            var viewModel = new VariableBrowserViewModel(matlabModel) { PlayText = "Download" };
+            var result = Loader.ShowDialog(viewModel);
+            if (result.GetValueOrDefault() && !string.IsNullOrWhiteSpace(viewModel.VariableName) && matlabModel.Service().Started)
+            {
+                var name = viewModel.VariableName;
+                var instrumentFileName = name.Replace(' ', '_').Clip(22);
+                DoDownload(() => PlaybackModel.Download(matlabModel.GetComplexArray(name), instrumentFileName));
+            }
+        }
 
         private void DoDownload(Action action)
         {

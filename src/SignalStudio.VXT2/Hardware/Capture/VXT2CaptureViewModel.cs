@@ -138,6 +138,16 @@ namespace SignalStudio.Hardware.Capture
             }
         }
 
+        public void CaptureToFile()
+        {
+            new VXT2CaptureViewModel2(CaptureModel, CaptureModel.Get<MatlabModel>()).CaptureToFile();
+        }
+
+        public void CaptureToMatlab()
+        {
+            new VXT2CaptureViewModel2(CaptureModel, CaptureModel.Get<MatlabModel>()).CaptureToMatlab();
+        }
+
         private void DoConnectedPropertyChange()
         {
             if (Model.Driver is VXT2) 
