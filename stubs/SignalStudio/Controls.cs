@@ -22,11 +22,6 @@ namespace SignalStudio
          return this.service;
       }
 
-      public IEnumerable<string> VariableNames
-      {
-         get { return this.Service().Workspace.Keys; }
-      }
-
       public void PutComplexArray(string name, Complex[] data)
       {
          this.Service().Workspace[name] = data.ToArray();

@@ -53,12 +53,7 @@ namespace SignalStudio
          this.TriggerSource = triggerSource;
          this.TriggerDelay = triggerDelay;
          this.SampleRate = sampleRate;
-         this.RefPowerMode = refPowerMode;
-         this.RefPower = refPower;
-         this.CapturedLength = capturedLength;
          this.MirrorSpectrumEnabled = mirrorSpectrumEnabled;
-         this.FastCaptureEnabled = fastCaptureEnabled;
-         this.TriggerLevel = triggerLevel;
       }
 
       public Log Log { get; private set; }
@@ -66,12 +61,7 @@ namespace SignalStudio
       public SATriggerSource TriggerSource { get; private set; }
       public double TriggerDelay { get; private set; }
       public double SampleRate { get; private set; }
-      public AutoManual RefPowerMode { get; private set; }
-      public int RefPower { get; private set; }
-      public long CapturedLength { get; private set; }
       public bool MirrorSpectrumEnabled { get; private set; }
-      public bool FastCaptureEnabled { get; private set; }
-      public double TriggerLevel { get; private set; }
 
       /// <summary>Peak power (dBm) of the signal measured by the last capture.</summary>
       public double IQMeasurePeakPower { get; protected set; }

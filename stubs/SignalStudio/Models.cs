@@ -16,18 +16,12 @@ namespace SignalStudio
       protected Log log;
       private List<Setting> settingList;
       private bool coupling;
-      private int editDepth;
 
       public string Name { get; set; }
 
       public string DisplayName { get; set; }
 
       public ModelBase Parent { get; private set; }
-
-      public bool IsEditing
-      {
-         get { return this.editDepth > 0; }
-      }
 
       /// <summary>The settings of the model: its public setting fields, unless another list was handed over.</summary>
       public IList<Setting> SettingList
@@ -132,23 +126,22 @@ namespace SignalStudio
          }
       }
 
+      /// <summary>Traces the begin and end of an edit of the model.</summary>
       private sealed class EditScope : IDisposable
       {
-         private ModelBase model;
+         private readonly Log log;
+         private readonly string name;
 
          public EditScope(ModelBase model, MethodBase method)
          {
-            this.model = model;
-            model.editDepth++;
-            if (method != null)
-               model.Get<Log>()?.WriteLine(TraceLevel.Verbose, model.Name + "." + method.Name);
+            this.log = model.Get<Log>();
+            this.name = model.GetType().Name + (method == null ? string.Empty : "." + method.Name);
+            this.log?.WriteLine(TraceLevel.Verbose, "begin " + this.name);
          }
 
          public void Dispose()
          {
-            if (this.model != null)
-               this.model.editDepth--;
-            this.model = null;
+            this.log?.WriteLine(TraceLevel.Verbose, "end " + this.name);
          }
       }
    }

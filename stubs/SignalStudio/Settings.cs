@@ -78,8 +78,6 @@ namespace SignalStudio
          }
       }
 
-      public T DefaultValue { get; private set; }
-
       public override object ObjectValue
       {
          get { return this.Value; }
@@ -94,7 +92,6 @@ namespace SignalStudio
       public Setting<T> Init(T initialValue)
       {
          this.value = this.Coerce(initialValue);
-         this.DefaultValue = this.value;
          return this;
       }
 

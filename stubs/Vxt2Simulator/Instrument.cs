@@ -126,10 +126,9 @@ namespace Vxt2Simulator
       private Reply Query(string key, string argument)
       {
          var arg = argument.Trim().ToUpperInvariant();
-         if (Numeric.TryGetValue(key, out var range) && (arg.StartsWith("MIN") || arg.StartsWith("MAX") || arg.StartsWith("DEF")))
+         if (Numeric.TryGetValue(key, out var range) && (arg.StartsWith("MIN") || arg.StartsWith("MAX")))
          {
-            var limit = arg.StartsWith("MIN") ? range.Min : arg.StartsWith("MAX") ? range.Max : range.Default;
-            return Text(Format(limit));
+            return Text(Format(arg.StartsWith("MIN") ? range.Min : range.Max));
          }
 
          switch (key)
@@ -142,7 +141,6 @@ namespace Vxt2Simulator
             case "*OPC":
                return Text("1");
             case "SYST:ERR":
-            case "SYST:ERR:NEXT":
                return Text("+0,\"No error\"");
             case "SOUR:RAD:ARB:CAT":
                var used = playMemory.Sum(w => (long)w.Size);
@@ -153,16 +151,11 @@ namespace Vxt2Simulator
                return Text("\"" + selectedWaveform + "\"");
             case "SOUR:RAD:ARB:DEF:DIR":
                return Text("\"" + DefaultDirectory + "\"");
-            case "MEM:DATA":
-               return files.TryGetValue(FileKey(argument), out var data) ? Reply.FromBlock(data) : Reply.FromBlock(new byte[0]);
             case "STAT:OPER:COND":
                return Text(IsWaitingForTrigger() ? "32" : "0");
             case "STAT:QUES:INT:COND":
                return Text(GetDouble("POW:RANG") < PeakDbm(CaptureWaveform()) ? "16" : "0");
-            case "FETC:WAV":
             case "FETC:WAV0":
-            case "READ:WAV":
-            case "READ:WAV0":
                return Reply.FromBlock(EncodeSamples(CaptureWaveform()));
             case "ACP:BAND":
                return Text(Format(ResolutionBandwidth()));
@@ -172,7 +165,7 @@ namespace Vxt2Simulator
                return Text(Format(IsOn("ACP:SWE:TIME:AUTO") ? AutoSweepTime() : GetDouble(key)));
          }
 
-         if (key.StartsWith("FETC:ACP", StringComparison.Ordinal) || key.StartsWith("READ:ACP", StringComparison.Ordinal))
+         if (key.StartsWith("FETC:ACP", StringComparison.Ordinal))
          {
             var suffix = key.Substring(8);
             return Text(AcpResult(suffix.Length == 0 ? 1 : int.Parse(suffix, Inv)));
@@ -205,10 +198,6 @@ namespace Vxt2Simulator
                return null;
             case "SOUR:RAD:ARB:DEL":
                DeleteWaveform(FileKey(argument));
-               return null;
-            case "SOUR:RAD:ARB:DEL:ALL":
-               playMemory.Clear();
-               selectedWaveform = string.Empty;
                return null;
             case "MMEM:DEL":
                files.Remove(FileKey(argument));
@@ -442,7 +431,7 @@ namespace Vxt2Simulator
          return parts;
       }
 
-      /// <summary>A number (or MIN/MAX/DEF), or null when it is none.</summary>
+      /// <summary>A number (or MIN/MAX), or null when it is none.</summary>
       private static double? ParseNumber(string argument, Range range)
       {
          var text = argument.Trim().ToUpperInvariant();
@@ -453,10 +442,6 @@ namespace Vxt2Simulator
          if (text.StartsWith("MAX"))
          {
             return range.Max;
-         }
-         if (text.StartsWith("DEF"))
-         {
-            return range.Default;
          }
          if (double.TryParse(text, NumberStyles.Float, Inv, out var value))
          {

@@ -1,6 +1,5 @@
 // Stand-in of the VXT2 instrument (M9410A/M9411A) for tests and the example; not the real instrument firmware.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 namespace Vxt2Simulator
@@ -11,22 +10,6 @@ namespace Vxt2Simulator
    /// </summary>
    internal static class ScpiHeader
    {
-      #region Aliases
-
-      // Whole-key aliases for optional nodes the client may still send.
-      private static readonly Dictionary<string, string> KeyAliases = new Dictionary<string, string>(StringComparer.Ordinal)
-      {
-         { "SOUR:FREQ:CW", "SOUR:FREQ" },
-         { "SOUR:FREQ:FIX", "SOUR:FREQ" },
-         { "SOUR:POW:LEV", "SOUR:POW" },
-         { "SOUR:POW:LEV:IMM", "SOUR:POW" },
-         { "SOUR:POW:LEV:IMM:AMPL", "SOUR:POW" },
-         { "ACP:OFFS:LIST:FREQ", "ACP:OFFS:LIST" },
-         { "INST", "INST:SEL" },
-      };
-
-      #endregion
-
       #region Normalisation
 
       /// <summary>Normalises a header (without the trailing '?').</summary>
@@ -47,22 +30,6 @@ namespace Vxt2Simulator
             nodes.RemoveAt(0);
          }
 
-         // BWIDth is the other spelling of BANDwidth; RESolution is BANDwidth's default node.
-         for (var i = 0; i < nodes.Count; i++)
-         {
-            if (nodes[i] == "BWID")
-            {
-               nodes[i] = "BAND";
-            }
-         }
-         for (var i = nodes.Count - 1; i > 0; i--)
-         {
-            if (nodes[i] == "RES" && nodes[i - 1] == "BAND")
-            {
-               nodes.RemoveAt(i);
-            }
-         }
-
          if (nodes.Count > 1 && nodes[nodes.Count - 1] == "STAT")
          {
             var parent = nodes[nodes.Count - 2];
@@ -74,7 +41,7 @@ namespace Vxt2Simulator
          }
 
          var key = string.Join(":", nodes);
-         return KeyAliases.TryGetValue(key, out var alias) ? alias : key;
+         return key == "INST" ? "INST:SEL" : key;
       }
 
       /// <summary>Short form of one node: letters cut to 4 (3 when the 4th is a vowel), digits kept.</summary>

@@ -278,11 +278,7 @@ namespace Vxt2Simulator
                var d = Next();
                if (d >= '0' && d <= '9')
                {
-                  block = ReadBlock(d - '0', out var ended);
-                  if (ended)
-                  {
-                     break;
-                  }
+                  block = ReadBlock(d - '0');
                }
                else
                {
@@ -299,22 +295,8 @@ namespace Vxt2Simulator
          return true;
       }
 
-      private byte[] ReadBlock(int digits, out bool endedLine)
+      private byte[] ReadBlock(int digits)
       {
-         endedLine = false;
-         if (digits == 0)
-         {
-            // Indefinite length: everything up to the end of the line.
-            var rest = new MemoryStream();
-            int b;
-            while ((b = Next()) >= 0 && b != '\n')
-            {
-               rest.WriteByte((byte)b);
-            }
-            endedLine = true;
-            return rest.ToArray();
-         }
-
          long length = 0;
          for (var i = 0; i < digits; i++)
          {
@@ -327,11 +309,6 @@ namespace Vxt2Simulator
          }
          var data = new byte[length];
          var offset = 0;
-         if (pushedBack >= 0 && length > 0)
-         {
-            data[offset++] = (byte)pushedBack;
-            pushedBack = -1;
-         }
          while (offset < length)
          {
             var n = stream.Read(data, offset, (int)Math.Min(length - offset, 1 << 20));
