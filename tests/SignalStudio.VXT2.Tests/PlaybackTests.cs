@@ -103,7 +103,7 @@ namespace SignalStudio.Tests
       }
 
       [Fact]
-      public void DownloaderRefusesWhatTheInstrumentCannotTakeAndCutsLongNames()
+      public void DownloaderRefusesWhatTheInstrumentCannotTakeReplacesWhatFillsItAndCutsLongNames()
       {
          this.Playback.MirrorSpectrumEnabled = true;
          Assert.Throws<NotSupportedException>(() => this.Playback.Download(Tone(1000), "tone"));
@@ -115,6 +115,10 @@ namespace SignalStudio.Tests
          this.Driver.TriggerType = TriggerType.Triggered;
          Assert.Equal("The instrument is waiting for trigger.", Assert.Throws<InvalidOperationException>(() => this.Playback.Download(Tone(1000), "tone")).Message);
          this.Driver.TriggerType = TriggerType.Continuous;
+
+         this.Simulator.ArbMemoryBytes = 4000 + 2054;
+         Assert.True(this.Playback.Download(Tone(1000), "abcdefghijklmnopqrstuvwxyz0123"));
+         Assert.Equal(4000, this.UsedArbMemory);
 
          this.Simulator.ArbMemoryBytes = 1000;
          Assert.Equal("No enough space on instrument memory.", Assert.Throws<InvalidOperationException>(() => this.Playback.Download(Tone(1000), "tone")).Message);
