@@ -149,7 +149,16 @@ namespace Vxt2Host
             Console.Error.WriteLine("usage: Vxt2Host <address> <command>...");
             return 2;
          }
-         Setup(args[0], Console.Out).Run(args.Skip(1).ToArray());
+         var host = Setup(args[0], Console.Out);
+         try
+         {
+            host.Run(args.Skip(1).ToArray());
+         }
+         catch (Exception e)
+         {
+            host.Application.Get<Log>().Error(e);
+            return 1;
+         }
          return 0;
       }
    }
