@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Globalization;
 using System.Diagnostics;
 using SignalStudio;
 using SignalStudio.Engine;
@@ -44,19 +45,19 @@ namespace SignalStudio
             Log.WriteLine(TraceLevel.Verbose, "Trigger source of signal analyzer: " + vxt2.SATriggerSource.ToString() + "," + (vxt2.SATriggerSource == TriggerSource ? " " : "failed to set"));
             if (vxt2.SATriggerSource == SATriggerSource.Ext1)
             {
-                vxt2.Send("TRIG:EXT1:LEV " + _triggerLevel.ToString());
+                vxt2.Send("TRIG:EXT1:LEV " + _triggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             if (vxt2.SATriggerSource == SATriggerSource.Ext2)
             {
-                vxt2.Send("TRIG:EXT2:LEV " + _triggerLevel.ToString());
+                vxt2.Send("TRIG:EXT2:LEV " + _triggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             if (vxt2.SATriggerSource == SATriggerSource.Ext3)
             {
-                vxt2.Send("TRIG:EXT3:LEV " + _triggerLevel.ToString());
+                vxt2.Send("TRIG:EXT3:LEV " + _triggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             if (vxt2.SATriggerSource == SATriggerSource.Intif)
             {
-                vxt2.Send("TRIG:INT:LEV " + _triggerLevel.ToString());
+                vxt2.Send("TRIG:INT:LEV " + _triggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             System.Threading.Thread.Sleep(500);
 
@@ -92,7 +93,7 @@ namespace SignalStudio
             System.Threading.Thread.Sleep(500);
 
             var sweepTime = output.Length / captureSampleRate + 1e-5; // may be the waveform point less then requsted, steal 10us 
-            sa.Send("WAV:SWE:TIME " + sweepTime.ToString());
+            sa.Send("WAV:SWE:TIME " + sweepTime.ToString(CultureInfo.InvariantCulture));
 
             sa.Send(":INIT:CONT OFF");
 
@@ -175,9 +176,9 @@ namespace SignalStudio
 
             StaticMethods.CalculatePAPR(output, out PAPR, out avgPower);
 
-            sa.Send(":POWer:RANGe:PARatio " + PAPR.ToString());
+            sa.Send(":POWer:RANGe:PARatio " + PAPR.ToString(CultureInfo.InvariantCulture));
 
-            sa.Send(":POW:RANG " + (avgPower + PAPR + 3.0).ToString());
+            sa.Send(":POW:RANG " + (avgPower + PAPR + 3.0).ToString(CultureInfo.InvariantCulture));
             base.IQMeasurePeakPower = avgPower + PAPR;
 
             Log.Info("The PAPR of captured signal is {0:F3} dB.", PAPR);

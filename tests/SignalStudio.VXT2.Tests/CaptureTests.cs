@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using SignalStudio.Engine;
 using SignalStudio.Hardware.Capture;
 using Xunit;
@@ -50,6 +52,20 @@ namespace SignalStudio.Tests
          Assert.InRange(averagePower, -63, -60);
          Assert.Equal(averagePower + papr, this.Capture.IQMeasurePeakPower, 6);
          Assert.Equal(averagePower + papr + 3, this.Driver.QueryNumber(":POW:RANG?"), 6);
+
+         this.Capture.CaptureLength = 10000;
+         var culture = Thread.CurrentThread.CurrentCulture;
+         Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+         try
+         {
+            this.Capture.Capture();
+         }
+         finally
+         {
+            Thread.CurrentThread.CurrentCulture = culture;
+         }
+         Assert.Equal(10000 / 5e6 + 1e-5, this.Driver.WaveformSweepTime, 9);
+         Assert.Equal(this.Capture.IQMeasurePeakPower + 3, this.Driver.QueryNumber(":POW:RANG?"), 6);
       }
 
       [Fact]
@@ -68,6 +84,17 @@ namespace SignalStudio.Tests
       [Fact]
       public void CaptureFailsWhenNoValidRangeIsFound()
       {
+         var spike = Enumerable.Repeat(new Complex(0.01, 0), 1000).ToArray();
+         spike[0] = new Complex(1, 0);
+         this.Playback.Connect();
+         this.Generator.Amplitude = 20;
+         this.Playback.Download(spike, "spike");
+         using (var connection = this.Playback.Build(null))
+         {
+            this.Playback.Play(connection, 0);
+         }
+         Assert.Equal("ADC over ranged, failed to get valid range to make correct IQ measurements", Assert.Throws<Exception>(() => this.Capture.Capture()).Message);
+
          this.Analyzer.Driver = VXT2.instance = new NoValidRangeVxt2(this.Address);
 
          var e = Assert.Throws<Exception>(() => this.Capture.Capture());

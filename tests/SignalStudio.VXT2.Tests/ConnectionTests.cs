@@ -108,6 +108,12 @@ namespace SignalStudio.Tests
          Assert.Equal(12, driver.MechanicalAttenuation);
          driver.RfOutputPortVxt2 = "RFFD";
          Assert.Equal("RFFD", driver.RfOutputPortVxt2);
+         driver.MarkerRoutingPulse = MarkerRouting.M2;
+         driver.MarkerRoutingAlcHold = MarkerRouting.M3;
+         Assert.Equal(MarkerRouting.M2, driver.MarkerRoutingPulse);
+         Assert.Equal(MarkerRouting.M3, driver.MarkerRoutingAlcHold);
+         driver.WaveformFilterType = WaveformFilterType.Normal;
+         Assert.Equal(WaveformFilterType.Normal, driver.WaveformFilterType);
       }
    }
 }

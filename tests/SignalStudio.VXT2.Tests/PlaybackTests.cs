@@ -88,8 +88,10 @@ namespace SignalStudio.Tests
          Assert.StartsWith("Warning! Carrier frequency of VXT2 output is different", this.Playback.CheckError(this.Capture));
 
          var driver = this.Driver;
-         Assert.Throws<Exception>(() => driver.CheckWaveformCapability(new WaveformProfile { SampleRate = 2 * driver.SampleClock }));
-         driver.CheckWaveformCapability(new WaveformProfile { SampleRate = driver.SampleClock, SgPower = driver.Amplitude + 1, SgFrequency = driver.Frequency + 1 });
+         driver.CheckWaveformCapability(new WaveformProfile { SampleRate = 2 * driver.SampleClock, SgPower = driver.Amplitude + 1, SgFrequency = driver.Frequency + 1 });
+         Assert.DoesNotContain("exceeds maxmial value", this.Output.ToString());
+         Assert.Throws<Exception>(() => driver.CheckWaveformCapability(new WaveformProfile { SampleRate = 2e9 }));
+         driver.CheckWaveformCapability(new WaveformProfile { SampleRate = 1e9, SgPower = 25, SgFrequency = 7e9 });
          Assert.Contains("Amplitude value exceeds maxmial value of VXT2 and will be clipped", this.Output.ToString());
          Assert.Contains("Frequency value exceeds maxmial value of VXT2 and will be clipped", this.Output.ToString());
       }

@@ -472,7 +472,7 @@ namespace SignalStudio
           }
           set
           {
-              Send(":SOURce:RADio:ARB:MDEStination:PULSe" + MarkerEnumToScpi(value));
+              Send(":SOURce:RADio:ARB:MDEStination:PULSe " + MarkerEnumToScpi(value));
           }
       }
 
@@ -491,7 +491,7 @@ namespace SignalStudio
           }
           set
           {
-              Send(":SOURce:RADio:ARB:MDEStination:ALCHold" + MarkerEnumToScpi(value));
+              Send(":SOURce:RADio:ARB:MDEStination:ALCHold " + MarkerEnumToScpi(value));
           }
       }
       private static string MarkerEnumToScpi(MarkerRouting m)
@@ -1317,7 +1317,7 @@ namespace SignalStudio
       {
          get
          {
-            string ret = Query("[:SENSe]:WAVeform:DIF:FILTer:TYPE");
+            string ret = Query("[:SENSe]:WAVeform:DIF:FILTer:TYPE?");
             return EnumScpi.Parse(ret, WaveformFilterType.Chan);
          }
          set
@@ -1348,7 +1348,7 @@ namespace SignalStudio
          }
          set
          {
-            Send(":DISPlay:WINDow:TRACe:Y:RLEVel:OFFSet " + value);
+            Send(":DISPlay:WINDow:TRACe:Y:RLEVel:OFFSet " + value.ToString(CultureInfo.InvariantCulture));
          }
       }
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -1389,7 +1389,7 @@ namespace SignalStudio
                   return;
               }
               Log.WriteLine(TraceLevel.Info, "Changing trigger level of current trigger source: " + triggersource);
-              Send("TRIG:INT:LEV " + value);
+              Send("TRIG:INT:LEV " + value.ToString(CultureInfo.InvariantCulture));
           }
       }
       #endregion
@@ -1405,13 +1405,14 @@ namespace SignalStudio
          Send("DISP:WAV:VIEW2:WIND:TRAC:Y:RPOS CENT");
          
          double step = peakPower;
+         double maxRange = QueryNumber(":POW:RANG? MAX");
          bool adjustFlag = true;
          do
          {
             step += 5.0;
             Send(":POW:RANG " + step.ToString());
             adjustFlag = IsAdcOverrange("INIT:WAV");            
-         } while (adjustFlag == true);
+         } while (adjustFlag == true && step < maxRange);
          Send(":POW:RANG " + step.ToString());
          Log.WriteLine(TraceLevel.Info, "reference level adjusted: " + step + "dBm");
          SATriggerSource = SATriggerSource.Immediate;
@@ -1635,9 +1636,9 @@ namespace SignalStudio
 
       public virtual void CheckWaveformCapability(WaveformProfile waveformProfile)
       {
-         double sampleRate = QueryNumber(":SOURce:RADio:ARB:SCLock:RATE?");
-         double freq = QueryNumber(":SOURce:FREQuency?");
-         double power = QueryNumber(":SOURce:POWer?");
+         double sampleRate = QueryNumber(":SOURce:RADio:ARB:SCLock:RATE? MAX");
+         double freq = QueryNumber(":SOURce:FREQuency? MAX");
+         double power = QueryNumber(":SOURce:POWer? MAX");
 
          if (waveformProfile.SampleRate > sampleRate)
          {

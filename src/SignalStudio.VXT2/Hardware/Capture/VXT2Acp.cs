@@ -46,7 +46,7 @@ namespace SignalStudio.Hardware.Capture
             vxt2.Send("[:SENSe]:ACPower:OFFSet:LIST[:FREQuency] " + GetOffsetFreq());
             vxt2.Send("[:SENSe]:ACPower:OFFSet:LIST:BANDwidth " + GetOffsetBWs());
 
-            vxt2.Send("ACP:FREQ:SPAN " + GetSpan().ToString());
+            vxt2.Send("ACP:FREQ:SPAN " + GetSpan().ToString(System.Globalization.CultureInfo.InvariantCulture));
               
             vxt2.Send(":POWer:RANGe:OPTimize IMMediate");
 
