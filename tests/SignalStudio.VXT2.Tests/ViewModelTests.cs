@@ -1,3 +1,4 @@
+using System.Threading;
 using SignalStudio.Controls;
 using SignalStudio.Hardware.Capture;
 using SignalStudio.Hardware.Playback;
@@ -33,11 +34,13 @@ namespace SignalStudio.Tests
       [Fact]
       public void DownloadMatlabWaveformLoadsTheWorkspaceArrayUnderItsName()
       {
-         this.Playback.Connect();
          this.Matlab.PutComplexArray("chirp", Tone(1000));
          ChooseVariable("chirp");
+         var viewModel = (VXT2PlaybackViewModel)this.Playback.CreateViewModel();
 
-         ((VXT2PlaybackViewModel)this.Playback.CreateViewModel()).DownloadMatlabWaveform();
+         viewModel.DownloadMatlabWaveform();
+         Assert.True(SpinWait.SpinUntil(() => !viewModel.IsConnecting && this.Generator.IsConnected, 10000));
+         viewModel.DownloadMatlabWaveform();
 
          Assert.Equal("\"NVWFM:chirp.wfm\"", this.Selected);
          Assert.Equal(4000, long.Parse(this.Driver.Query(":SOUR:RAD:ARB:CAT?").Split(',')[0]));

@@ -86,14 +86,14 @@ namespace SignalStudio.Hardware.Playback
                 NotifyOfPropertyChange(() => Connected);
                 if (IsConnecting) return;
 
-                if (!value || PlaybackModel.IsConnected)
+                if (!value)
                 {
                     Model.Driver.Close();
                     if(Model.Driver as VXT2 != null) (Model.Driver as VXT2).Connected = false;
                     Model.IsConnected = false;
                     Model.Driver.HardwareResource.ClearData();
                 }
-                else
+                else if (!PlaybackModel.IsConnected)
                 {
                     DoConnect();
                 }
@@ -115,7 +115,7 @@ namespace SignalStudio.Hardware.Playback
                 {
                     PlaybackModel.UpdateLocalSettings();
                 }
-                if ((DateTime.Now - busyTime).Milliseconds < 200)
+                if ((DateTime.Now - busyTime).TotalMilliseconds < 200)
                 {
                     Thread.Sleep(1000);
                 }
@@ -241,7 +241,7 @@ namespace SignalStudio.Hardware.Playback
 
         private bool CheckConnection()
         {
-            if (Connected) Connected = true;
+            if (!Connected) Connected = true;
             return Model.IsConnected;
         }
 

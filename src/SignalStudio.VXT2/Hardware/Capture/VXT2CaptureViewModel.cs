@@ -80,7 +80,7 @@ namespace SignalStudio.Hardware.Capture
                 {
                     DoConnect();
                 }
-                else
+                else if (!value)
                 {
                     Model.Driver.Close();
                     if (Model.Driver is VXT2)

@@ -84,7 +84,7 @@ namespace SignalStudio.Hardware.Playback
                 string errorText = VXT2.Query("SYST:ERR?");
                 this.Log.WriteLine(TraceLevel.Warning, errorText);
 
-                throw e;
+                throw;
             }
 
             return result;
@@ -264,7 +264,7 @@ namespace SignalStudio.Hardware.Playback
             int ret = failedValue;
             if (!string.IsNullOrEmpty(input))
             {
-                Int32.TryParse(input, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out ret);
+                ret = Int32.TryParse(input, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out var value) ? value : failedValue;
             }
 
             return ret;

@@ -299,6 +299,7 @@ namespace SignalStudio.Hardware.Playback
                 downloader.Run(connection);
 
                 VXT2.UpdateModelToInstrument(VXT2Model);
+                connection.Dispose();
 
                 return true;
             }
