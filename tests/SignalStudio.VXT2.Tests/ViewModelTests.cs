@@ -35,11 +35,12 @@ namespace SignalStudio.Tests
       public void DownloadMatlabWaveformLoadsTheWorkspaceArrayUnderItsName()
       {
          this.Matlab.PutComplexArray("chirp", Tone(1000));
-         ChooseVariable("chirp");
          var viewModel = (VXT2PlaybackViewModel)this.Playback.CreateViewModel();
 
+         Loader.Responder = x => false;
          viewModel.DownloadMatlabWaveform();
          Assert.True(SpinWait.SpinUntil(() => !viewModel.IsConnecting && this.Generator.IsConnected, 10000));
+         ChooseVariable("chirp");
          viewModel.DownloadMatlabWaveform();
 
          Assert.Equal("\"NVWFM:chirp.wfm\"", this.Selected);
