@@ -16,7 +16,7 @@ namespace SignalStudio
    public class VXT2 : Instrument
    {
       static string address = string.Empty;
-      static readonly object balanceLock = new object();
+      static readonly object instanceLock = new object();
    
       private const string categoryBasic = "2. Basic";
       private const string categoryIQ = "3. I/Q";
@@ -68,9 +68,7 @@ namespace SignalStudio
       #region Instrument overrides
       public override string GetExternalOptions()
       {
-         string options = string.Empty;
-         options = Query(":SYSTem:LICense:EXTernal:LIST?").Trim(new char[] { '\"' }).Replace(" ", "");
-         return options;
+         return Query(":SYSTem:LICense:EXTernal:LIST?").Trim(new char[] { '\"' }).Replace(" ", "");
       }
       private void ClipRange(DoubleSetting setting, string command)
       {
@@ -153,9 +151,7 @@ namespace SignalStudio
       {
           get
           {
-              bool arbState = false;
-              arbState = QueryNumber(":SOUR:RAD:ARB?") == 1 ? true : false;
-              return arbState;
+              return QueryNumber(":SOUR:RAD:ARB?") == 1;
           }
           set
           {
@@ -170,8 +166,7 @@ namespace SignalStudio
       {
          get
          {
-             string rfPort = Query(":FEED:RF:PORT:OUTP?");
-             return rfPort;
+             return Query(":FEED:RF:PORT:OUTP?");
          }
          set
          {
@@ -185,9 +180,7 @@ namespace SignalStudio
       {
           get
           {
-              double freq = 0;
-              freq = QueryNumber(":SOURce:FREQuency?");
-              return freq;
+              return QueryNumber(":SOURce:FREQuency?");
           }
           set
           {
@@ -201,10 +194,7 @@ namespace SignalStudio
       {
           get
           {
-              
-              double amp = 0;
-              amp =QueryNumber(":SOURce:POWer?");
-              return amp;
+              return QueryNumber(":SOURce:POWer?");
           }
           set
           {
@@ -220,9 +210,7 @@ namespace SignalStudio
       {
           get
           {
-              bool out1 = false;
-              out1 = QueryNumber(":OUTPut?") == 1 ? true : false;
-              return out1;
+              return QueryNumber(":OUTPut?") == 1;
           }
           set
           {
@@ -244,9 +232,7 @@ namespace SignalStudio
       {
          get
          {
-              bool iqState = false;
-              iqState = QueryNumber(":SOURce:RADio:ARB:IQADjustment?") == 1 ? true : false;
-              return iqState;
+              return QueryNumber(":SOURce:RADio:ARB:IQADjustment?") == 1;
          }
          set
          {
@@ -339,8 +325,7 @@ namespace SignalStudio
       {
          get
          {
-            double freq = QueryNumber(":SOURce:RADio:ARB:SCLock:RATE?");
-            return freq;
+            return QueryNumber(":SOURce:RADio:ARB:SCLock:RATE?");
          }
          set
          {
@@ -356,8 +341,7 @@ namespace SignalStudio
       {
          get
          {
-            double rs = QueryNumber(":SOUR:RAD:ARB:RSCaling?");
-            return rs;
+            return QueryNumber(":SOUR:RAD:ARB:RSCaling?");
          }
          set 
          {
@@ -372,9 +356,7 @@ namespace SignalStudio
       {
           get
           {
-              double freq = 0;
-              freq = QueryNumber(":SOURce:RADio:ARB:BASeband:FREQuency:OFFSet?");
-              return freq;
+              return QueryNumber(":SOURce:RADio:ARB:BASeband:FREQuency:OFFSet?");
           }
           set
           {
@@ -389,8 +371,7 @@ namespace SignalStudio
       {
           get
           {
-              double power = QueryNumber(":SOURce:RADio:ARB:BASeband:POWer?");
-              return power;
+              return QueryNumber(":SOURce:RADio:ARB:BASeband:POWer?");
           }
           set
           {
@@ -411,8 +392,7 @@ namespace SignalStudio
               bool isInstalled = this.IsOptionInstalled("HEC")[0];
               if (isInstalled)
               {
-                  string value = Query(":SOUR:RAD:ARB:VCO:CLOCK:SOURCE?");
-                  string res = value.ToUpper(CultureInfo.InvariantCulture);
+                  string res = Query(":SOUR:RAD:ARB:VCO:CLOCK:SOURCE?").ToUpper(CultureInfo.InvariantCulture);
                   VcoClock result;
                   switch (res)
                   {
@@ -466,9 +446,7 @@ namespace SignalStudio
       {
           get
           {
-              string tmpValue = "";
-              tmpValue = Query(":SOURce:RADio:ARB:MDEStination:PULSe?");
-              return MarkerScpiToEnum(tmpValue);
+              return MarkerScpiToEnum(Query(":SOURce:RADio:ARB:MDEStination:PULSe?"));
           }
           set
           {
@@ -485,9 +463,7 @@ namespace SignalStudio
       {
           get
           {
-              string tmpValue = "";
-              tmpValue = Query(":SOURce:RADio:ARB:MDEStination:ALCHold?");
-              return MarkerScpiToEnum(tmpValue);
+              return MarkerScpiToEnum(Query(":SOURce:RADio:ARB:MDEStination:ALCHold?"));
           }
           set
           {
@@ -605,8 +581,7 @@ namespace SignalStudio
                       modevalue = "CONT";
                       break;
               }
-              string setdatamode = ":SOUR:RAD:ARB:TRIG:TYPE " + modevalue;
-              Send(setdatamode);
+              Send(":SOUR:RAD:ARB:TRIG:TYPE " + modevalue);
           }
       }
       [Category(categoryTrig)]
@@ -618,26 +593,26 @@ namespace SignalStudio
           get
           {
               string recallmode = Query(":SOUR:RAD:ARB:TRIG:TYPE:CONT?");
-              Continuous Continuous;
+              Continuous continuous;
 
               switch (recallmode.ToUpper(CultureInfo.InvariantCulture))
               {
                   case "FREE":
-                      Continuous = Continuous.Free;
+                      continuous = Continuous.Free;
                       break;
                   case "TRIG":
                   case "TRIGGER":
-                      Continuous = Continuous.Triggered;
+                      continuous = Continuous.Triggered;
                       break;
                   case "RES":
                   case "RESET":
-                      Continuous = Continuous.Resetted;
+                      continuous = Continuous.Resetted;
                       break;
                   default:
-                      Continuous = Continuous.Free;
+                      continuous = Continuous.Free;
                       break;
               }
-              return Continuous;
+              return continuous;
           }
           set
           {
@@ -656,8 +631,7 @@ namespace SignalStudio
                       continuousvalue = "FREE";
                       break;
               }
-              string setdatacontinuous = ":SOUR:RAD:ARB:TRIG:TYPE:CONT " + continuousvalue;
-              Send(setdatacontinuous);
+              Send(":SOUR:RAD:ARB:TRIG:TYPE:CONT " + continuousvalue);
           }
       }
        #region Trigger Source
@@ -670,8 +644,7 @@ namespace SignalStudio
       {
           get
           {
-              string recallmode = "";
-              recallmode = Query(":SOUR:RAD:ARB:TRIG:SOUR?");
+              string recallmode = Query(":SOUR:RAD:ARB:TRIG:SOUR?");
               
               switch (recallmode.ToUpper(CultureInfo.InvariantCulture))
               {
@@ -706,8 +679,7 @@ namespace SignalStudio
                       modevalue = "BUS";
                       break;
               }
-              string setdatatrigsourc = ":SOUR:RAD:ARB:TRIG:SOUR " + modevalue;
-              Send(setdatatrigsourc);
+              Send(":SOUR:RAD:ARB:TRIG:SOUR " + modevalue);
           }
       }
 
@@ -721,9 +693,8 @@ namespace SignalStudio
           get
           {
 
-              string recallPolarity;
               string recall = mode == Vxt2TriggerSource.External1 ? ":SOUR:RAD:ARB:TRIGger:EXT1:SLOP?" : "SOUR:RAD:ARB:TRIGger:EXT2:SLOP?";
-              recallPolarity = Query(recall);
+              string recallPolarity = Query(recall);
 
               switch (recallPolarity.ToUpper(CultureInfo.InvariantCulture))
               {
@@ -743,27 +714,27 @@ namespace SignalStudio
           }
           set
           {
-              string PolarityValue = "POS";
+              string polarityValue = "POS";
               switch (value)
               {
                   case Polarity.NEG:
-                      PolarityValue = "NEG";
+                      polarityValue = "NEG";
                       break;
                   case Polarity.POS:
-                      PolarityValue = "POS";
+                      polarityValue = "POS";
                       break;
                   default:
-                      PolarityValue = "POS";
+                      polarityValue = "POS";
                       break;
               }
 
               polarity = value;
-              string setdatatriggersllope = ":SOUR:RAD:ARB:TRIGger:EXT1:SLOP " + PolarityValue;
+              string setTriggerSlope = ":SOUR:RAD:ARB:TRIGger:EXT1:SLOP " + polarityValue;
               if (mode == Vxt2TriggerSource.External2)
               {
-                  setdatatriggersllope = ":SOUR:RAD:ARB:TRIGger:EXT2:SLOP " + PolarityValue;
+                  setTriggerSlope = ":SOUR:RAD:ARB:TRIGger:EXT2:SLOP " + polarityValue;
               }
-              Send(setdatatriggersllope);
+              Send(setTriggerSlope);
           }
       }
       #endregion
@@ -811,9 +782,7 @@ namespace SignalStudio
       {
           get
           {
-            bool ok = false;
-            ok = QueryNumber(":OUTPut:MODulation[:STATe]?") == 1 ? true : false;
-            return ok;
+            return QueryNumber(":OUTPut:MODulation[:STATe]?") == 1;
           }
           set
           {
@@ -915,9 +884,7 @@ namespace SignalStudio
 
       public override object Clone()
       {
-         VXT2 ret = this;
-
-         return ret;
+         return this;
       }
 
       public override void Reset()
@@ -941,10 +908,10 @@ namespace SignalStudio
           return ret;
       }
     #endregion
-      #region example from CreateInstance's MSDN 
+      #region Singleton
       public static VXT2 CreateInstance()
       {
-          lock (balanceLock)
+          lock (instanceLock)
           {
               //control the instance.
               if (instance == null)
@@ -957,13 +924,13 @@ namespace SignalStudio
       }
       public static VXT2 CreateInstance(string Address)
       {
-          lock (balanceLock)
+          lock (instanceLock)
           {
               if (instance == null)
               {
                   instance = new VXT2(Address);
                   address = Address;
-                  return VXT2.instance;
+                  return instance;
               }
               if (address == Address)
               {
@@ -980,12 +947,10 @@ namespace SignalStudio
       }
       public static VXT2 getInstance()
       {
-          VXT2 ret;
-          lock (balanceLock)
+          lock (instanceLock)
           {
-              ret = instance;
+              return instance;
           }
-          return ret;
       }
       #endregion
 
@@ -1008,8 +973,7 @@ namespace SignalStudio
       {
          get
          {
-            double freq = QueryNumber("[:SENSe]:FREQuency:CENTer?");
-            return freq;
+            return QueryNumber("[:SENSe]:FREQuency:CENTer?");
          }
          set
          {
@@ -1032,8 +996,7 @@ namespace SignalStudio
              }
              if (HardwareResource.Has(EA3))
              {
-                 bool isElecOn = ElectronicAttenuationEnabled;
-                if (isElecOn)
+                if (ElectronicAttenuationEnabled)
                 {
                 Send("[:SENSe]:POWer[:RF]:EATTenuation:STATe 0");
                 }
@@ -1048,11 +1011,9 @@ namespace SignalStudio
             bool isP43 = HardwareResource.Has("P43");
             bool isP44 = HardwareResource.Has("P44");
             bool isP50 = HardwareResource.Has("P50");
-            bool isOption = isP08 || isP13 || isP26 || isP43 || isP44 || isP50 || isP07 || isP32 ? true : false;
-            bool boolIsOption = isP03 ? true : isOption;
-            bool isCanPreamplifier = isOption ? true : boolIsOption;
+            bool isOption = isP08 || isP13 || isP26 || isP43 || isP44 || isP50 || isP07 || isP32;
 
-            if (isCanPreamplifier)
+            if (isOption || isP03)
             {
                 Send(":POW:GAIN " + (value ? "ON" : "OFF"));
             }
@@ -1095,8 +1056,7 @@ namespace SignalStudio
          }
          set
          {
-             bool need = PreamplifierEnabled;
-             if (need)
+             if (PreamplifierEnabled)
              {
                  Send(":POW:GAIN 0");
              }
@@ -1168,7 +1128,7 @@ namespace SignalStudio
             }
             string ret = string.Empty;
             if (recallmode.Trim().ToUpper() == "SAN")
-               ret = Query(string.Format(":TRIG:SOUR?"));
+               ret = Query(":TRIG:SOUR?");
             else
                ret = Query(string.Format(":TRIG:{0}:SOUR?", recallmode));
             if (ret == "INT")
@@ -1198,7 +1158,7 @@ namespace SignalStudio
             }
             string label = value == SATriggerSource.Immediate ? "INT" : value.ToString();
             if (recallmode.Trim().ToUpper() == "SAN")
-               Send(string.Format(":TRIG:SOUR ") + label);
+               Send(":TRIG:SOUR " + label);
             else
                Send(string.Format(":TRIG:{0}:SOUR ", recallmode) + label);
          }
@@ -1304,8 +1264,7 @@ namespace SignalStudio
       {
          get
          {
-            double rate = QueryNumber("[:SENSe]:WAVeform:SRATe?");
-            return rate;
+            return QueryNumber("[:SENSe]:WAVeform:SRATe?");
          }
          set
          {
@@ -1330,8 +1289,7 @@ namespace SignalStudio
       {
          get
          {
-            double time = QueryNumber("[:SENSe]:WAVeform:SWEep:TIME?");
-            return time;
+            return QueryNumber("[:SENSe]:WAVeform:SWEep:TIME?");
          }
          set
          {
@@ -1343,8 +1301,7 @@ namespace SignalStudio
       {
          get
          {
-            double offset = QueryNumber(":DISPlay:WINDow:TRACe:Y:RLEVel:OFFSet?");
-            return offset;
+            return QueryNumber(":DISPlay:WINDow:TRACe:Y:RLEVel:OFFSet?");
          }
          set
          {
@@ -1369,9 +1326,7 @@ namespace SignalStudio
       {
          get
          {
-            double level = 0.0;
-            level = QueryNumber("TRIG:INT:LEV?");
-            return level;
+            return QueryNumber("TRIG:INT:LEV?");
          }
           set
           {
@@ -1412,7 +1367,7 @@ namespace SignalStudio
             step += 5.0;
             Send(":POW:RANG " + step.ToString());
             adjustFlag = IsAdcOverrange("INIT:WAV");            
-         } while (adjustFlag == true && step < maxRange);
+         } while (adjustFlag && step < maxRange);
          Send(":POW:RANG " + step.ToString());
          Log.WriteLine(TraceLevel.Info, "reference level adjusted: " + step + "dBm");
          SATriggerSource = SATriggerSource.Immediate;
@@ -1447,8 +1402,7 @@ namespace SignalStudio
          Thread.Sleep(2000);
          Query("*OPC?", 15000);
 
-         string st = Query(":STATus:QUEStionable:INTegrity:CONDition?");
-         int n = Int32.Parse(st);
+         int n = Int32.Parse(Query(":STATus:QUEStionable:INTegrity:CONDition?"));
          return (n & 0x10) > 0;
       }      
 
@@ -1557,7 +1511,7 @@ namespace SignalStudio
              int length = fetchBlock.Length >> 3;
              int size = fbuf != null ? fbuf.Length >> 1 : 0;
              size = cbuf != null ? cbuf.Length : size;
-             numberReturned = System.Math.Min(length, size);
+             numberReturned = Math.Min(length, size);
 
              if (fbuf != null)
              {
