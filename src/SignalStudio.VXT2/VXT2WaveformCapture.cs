@@ -30,7 +30,7 @@ namespace SignalStudio
         public override Complex[] CaptureIQWaveform(Connection connection, int numSamples)
         {
             Complex[] output = new Complex[numSamples];
-            var vxt2 = connection.GetService(typeof(VXT2)) as VXT2;
+            var vxt2 = connection.Get<VXT2>();
             vxt2.Log = Log;
             vxt2.HardwareResource.UpdateConnection(vxt2);
             vxt2.TimeoutInMS = 20000;
@@ -76,7 +76,7 @@ namespace SignalStudio
                 this.CaptureWithLowSampleRate(vxt2, output, maxSupportedSampleRate);
             }
             else
-                CaptureWithRequsedSampleRate(vxt2, output, rfSampleRate);
+                CaptureWithRequestedSampleRate(vxt2, output, rfSampleRate);
 
 
             return output;
@@ -97,21 +97,17 @@ namespace SignalStudio
 
             sa.Send(":INIT:CONT OFF");
 
-            var numRead = output.Length;
-
-            var raw = new ComplexF[numRead];
+            var raw = new ComplexF[output.Length];
 
             Log.Info("Start capturing the I/Q waveform.");
             sa.Capture(raw);
 
             Log.Info("{0} samples are captured.", raw.Length);
 
-            var quads = raw;
-
             for (var i = 0; i < output.Length; i++)
             {
-                output[i].Real = quads[i].Real;
-                output[i].Imaginary = quads[i].Imaginary;
+                output[i].Real = raw[i].Real;
+                output[i].Imaginary = raw[i].Imaginary;
             }
         }
 
@@ -146,7 +142,7 @@ namespace SignalStudio
             //capture with requsted sample rate
             int customizedCaptureLen = output.Length / resampleFactor * X_1;
             Complex[] customizedOutput = new Complex[customizedCaptureLen];
-            CaptureWithRequsedSampleRate(sa, customizedOutput, specialCaptureSamplingRate);
+            CaptureWithRequestedSampleRate(sa, customizedOutput, specialCaptureSamplingRate);
 
             Complex[] resample = new Complex[output.Length];
             DspMethods.Resample(
@@ -161,7 +157,7 @@ namespace SignalStudio
             }
         }
 
-        private void CaptureWithRequsedSampleRate(VXT2 sa, Complex[] output, double captureSampleRate)
+        private void CaptureWithRequestedSampleRate(VXT2 sa, Complex[] output, double captureSampleRate)
         {
             sa.SASampleRate = captureSampleRate;
             bool validRange = sa.AdjustRange(95, "");

@@ -18,7 +18,7 @@ namespace SignalStudio.Hardware.Capture
             var vxt2 = connection.Get<VXT2>();
             vxt2.Send("INST:SEL SA");
             var inst_ret = vxt2.Query("INST:SEL?");
-            if (inst_ret.ToUpper().Trim().ToUpper() != "SA")
+            if (inst_ret.Trim().ToUpper() != "SA")
             {
                 Log.Warning("No spectrum analyzer(GPSA) or related license installed,  ACP measurement will be ignored");
                 IsResultValid = false;
@@ -58,8 +58,8 @@ namespace SignalStudio.Hardware.Capture
                 vxt2.Send(":FORMat:DATA ASC,8");
             }
 
-            var testd = vxt2.QueryNumber(":POWer[:RF]:RANGe?");
-            Log.Info("Range for acp measurement: " + testd.ToString());
+            var range = vxt2.QueryNumber(":POWer[:RF]:RANGe?");
+            Log.Info("Range for acp measurement: " + range.ToString());
             vxt2.Send(":INITiate:ACP");
       
             var ACP_1_result = vxt2.Query("FETCh:ACP1?");

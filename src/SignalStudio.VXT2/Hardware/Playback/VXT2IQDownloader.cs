@@ -34,7 +34,7 @@ namespace SignalStudio.Hardware.Playback
             this.download(instrument);
         }
 
-        private bool download(VXT2 VXT2)
+        private bool download(VXT2 vxt2)
         {
             if (Waveform.PeakValue <= 0.0)
             {
@@ -67,8 +67,8 @@ namespace SignalStudio.Hardware.Playback
 
                     using (FileStream s = File.Open(this.Waveform.OutputFileName, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
-                        VXT2.Send("SOURce:RADio:ARB:STATe 0");
-                        this.DoDownload(VXT2, s, this.instrumentFileName, null);
+                        vxt2.Send("SOURce:RADio:ARB:STATe 0");
+                        this.DoDownload(vxt2, s, this.instrumentFileName, null);
                     }
 
                     this.Log.WriteLine(TraceLevel.Info, "Downloading done");
@@ -81,7 +81,7 @@ namespace SignalStudio.Hardware.Playback
 
                 this.Log.WriteLine(TraceLevel.Error, "Downloading failed");
 
-                string errorText = VXT2.Query("SYST:ERR?");
+                string errorText = vxt2.Query("SYST:ERR?");
                 this.Log.WriteLine(TraceLevel.Warning, errorText);
 
                 throw;
@@ -292,7 +292,6 @@ namespace SignalStudio.Hardware.Playback
 
         public virtual bool HasEnoughDiskSpace_EXM(long waveformSamples, VXT2 signalGenerator)
         {
-            long samples = waveformSamples;
             string freeDiskResult = signalGenerator.Query(":SOUR:RAD:ARB:CAT?");
             if (string.IsNullOrEmpty(freeDiskResult))
             {
@@ -306,7 +305,7 @@ namespace SignalStudio.Hardware.Playback
             }
 
             long svSpace = this.ToInt64(tokens[1].Trim(), 0);
-            if (svSpace > (samples / 128 + 2048))
+            if (svSpace > (waveformSamples / 128 + 2048))
             {
                 return true;
             }
@@ -342,7 +341,7 @@ namespace SignalStudio.Hardware.Playback
 
                 svSpace = this.ToInt64(tokens[1].Trim(), 0);
 
-                if (svSpace > (samples / 128 + 2048))
+                if (svSpace > (waveformSamples / 128 + 2048))
                 {
                     return true;
                 }
@@ -374,9 +373,9 @@ namespace SignalStudio.Hardware.Playback
             sg.Send(cmd);
             sg.Query("*OPC?");
 
-            string undefActive = sg.Query(cmdQuery).Trim('"');
+            string selectedWaveform = sg.Query(cmdQuery).Trim('"');
 
-            if (!string.IsNullOrEmpty(undefActive))
+            if (!string.IsNullOrEmpty(selectedWaveform))
             {
                 string default_dir = sg.Query(":SOURce:RADio:ARB:DEFault:DIRectory?").Trim('"');
 
@@ -389,7 +388,7 @@ namespace SignalStudio.Hardware.Playback
                 }
             }
 
-            return !string.IsNullOrEmpty(undefActive);
+            return !string.IsNullOrEmpty(selectedWaveform);
         }
     }
 }

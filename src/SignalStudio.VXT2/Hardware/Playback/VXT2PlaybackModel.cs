@@ -190,7 +190,7 @@ namespace SignalStudio.Hardware.Playback
                 throw new InvalidOperationException("Address in empty");
             }
 
-            VXT2Model.Driver = (Instrument)VXT2.CreateInstance(VXT2Model.Address);
+            VXT2Model.Driver = VXT2.CreateInstance(VXT2Model.Address);
             VXT2Model.Connect(connection == null ? null : connection.Get<VXT2>());
 
             HardwareResource signalGenerator = VXT2Model.Driver.HardwareResource;
@@ -239,7 +239,7 @@ namespace SignalStudio.Hardware.Playback
             {
                 using (var connection = Build(null))
                 {
-                    VXT2 VXT2 = connection.Get<VXT2>();
+                    VXT2 vxt2 = connection.Get<VXT2>();
 
                     SmallWaveform64 output = new SmallWaveform64(iqWaveform);
                     var markerBits = output.MarkerBits[0];
@@ -256,7 +256,7 @@ namespace SignalStudio.Hardware.Playback
                     downloader.Waveform.WaveformName = instrumentFileName;
                     downloader.Run(connection);
 
-                    VXT2.UpdateModelToInstrument(VXT2Model);
+                    vxt2.UpdateModelToInstrument(VXT2Model);
 
                     return true;
                 }
@@ -274,7 +274,7 @@ namespace SignalStudio.Hardware.Playback
                 }
 
                 Connection connection = Build(null);
-                VXT2 VXT2 = connection.Get<VXT2>();
+                VXT2 vxt2 = connection.Get<VXT2>();
 
                 System.Reflection.PropertyInfo prop = reader.GetType().GetProperties(
                     System.Reflection.BindingFlags.Public
@@ -298,7 +298,7 @@ namespace SignalStudio.Hardware.Playback
                 downloader.Waveform.WaveformName = instrumentFileName;
                 downloader.Run(connection);
 
-                VXT2.UpdateModelToInstrument(VXT2Model);
+                vxt2.UpdateModelToInstrument(VXT2Model);
                 connection.Dispose();
 
                 return true;
@@ -340,8 +340,7 @@ namespace SignalStudio.Hardware.Playback
                 driver.HardwareResource.UpdateConnection(driver);
             }
 
-            string extOptions = driver.HardwareResource.ExtOptions;
-            return extOptions;
+            return driver.HardwareResource.ExtOptions;
         }
 
         public override string CheckError(CaptureModel capture)
